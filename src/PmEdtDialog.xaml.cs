@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using RaptorLibrary.Encoding;
 using RaptorLibrary.Encryption;
 using System.IO;
 using System.Security.Cryptography;

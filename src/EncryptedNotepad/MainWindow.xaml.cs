@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using LanraTro.Encryption;
+using RaptorLibrary.Encryption;
 using System.Xml;
 using System.IO;
 using System.Reflection;
@@ -288,6 +288,11 @@ namespace EncryptedNotepad
             selectImg(Workspace);
         }
         #endregion
+
+        private void btn_OpenPackageManager_Click(object sender, RoutedEventArgs e)
+        {
+            new PackageManager("").Show();
+        }
 
         private void btn_OpenConverter_Click(object sender, RoutedEventArgs e)
         {
