@@ -50,6 +50,22 @@ namespace EncryptedNotepad
         {
             if (!string.IsNullOrWhiteSpace(passwordBox.Password))
             {
+                //save the default password the way btnOpenDefault_Click reads it
+                if (operationKey == 1)
+                {
+                    try
+                    {
+                        AES256CBC aes = new AES256CBC();
+                        aes.autoSalt = false;
+                        aes.saltBytes = new byte[8];
+                        File.WriteAllBytes(startupPath + ".backup.enf", aes.EncryptByte(System.Text.Encoding.UTF8.GetBytes(passwordBox.Password), "DEFAULT_PASSWORD_KEY_PLACEHOLDER"));
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Windows.MessageBox.Show("Failed to save your default password!\r\n" + ex.Message);
+                        return;
+                    }
+                }
                 DialogResult = true;
             }
             else

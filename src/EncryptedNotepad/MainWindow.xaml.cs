@@ -536,6 +536,11 @@ namespace EncryptedNotepad
             else return false;
         }
 
+        private void btn_SetDefaultPsw_Click(object sender, RoutedEventArgs e)
+        {
+            new PasswordDialog("", 1).ShowDialog();
+        }
+
         private void Label_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             try

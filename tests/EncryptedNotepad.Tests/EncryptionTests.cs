@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text;
 using RaptorLibrary.Encryption;
 using Xunit;
@@ -35,6 +36,25 @@ namespace EncryptedNotepad.Tests
             File.WriteAllBytes(path, bytes);
 
             Assert.ThrowsAny<Exception>(() => new AES256CBC_Hashed().ReadEncryptedFileReturnDecrypted(path, "pass"));
+        }
+
+        // PasswordDialog: "Set default password" saves .backup.enf, "Use default" reads it (autoSalt off, zero salt, the dialog's key)
+        [Fact]
+        public void DefaultPasswordReadsBackWithTheZeroSaltOnly()
+        {
+            const string key = "DEFAULT_PASSWORD_KEY_PLACEHOLDER";
+            string path = Path.Combine(dir, ".backup.enf");
+            string ReadAsUseDefault()
+            {
+                try { return Encoding.UTF8.GetString(new AES256CBC { autoSalt = false, saltBytes = new byte[8] }.ReadEncryptedFileReturnDecrypted(path, key)); }
+                catch (CryptographicException) { return null; }
+            }
+
+            File.WriteAllBytes(path, new AES256CBC { autoSalt = false, saltBytes = new byte[8] }.EncryptByte(Encoding.UTF8.GetBytes("my default"), key));
+            Assert.Equal("my default", ReadAsUseDefault());
+
+            File.WriteAllBytes(path, new AES256CBC { autoSalt = false, saltBytes = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 } }.EncryptByte(Encoding.UTF8.GetBytes("my default"), key));
+            Assert.NotEqual("my default", ReadAsUseDefault());
         }
 
         // PackageManager: Save ENA zips the temp folder and encrypts the zip; Open ENA decrypts it and unpacks it into a temp folder
