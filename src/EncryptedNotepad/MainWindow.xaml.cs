@@ -39,7 +39,6 @@ namespace EncryptedNotepad
                     bool? result = _passwordBox.ShowDialog();
                     if (result == true)
                     {
-                        tbPsw.Password = _passwordBox.Answer;
                         byte[] data = null;
 
                         try
@@ -50,6 +49,7 @@ namespace EncryptedNotepad
                         catch
                         {
                             MessageBox.Show("Failed to open the file!\r\n\r\nPlease make sure that\r\n1. You entered the correct password.\r\n2. The file was created with Encrypted Notepad 1.2 or newer (otherwise use the converter).\r\n3. The file is a encrypted RTF-file (ending .enc)", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
+                            path = string.Empty;
                             return;
                         }
 
@@ -58,6 +58,7 @@ namespace EncryptedNotepad
                         try
                         {
                             range.Load(stream, DataFormats.Rtf);
+                            tbPsw.Password = _passwordBox.Answer;
                         }
                         catch
                         {
@@ -70,15 +71,24 @@ namespace EncryptedNotepad
                     else
                     {
                         MessageBox.Show("Unable to open encrypted file without password!", "Warning", MessageBoxButton.OK, MessageBoxImage.Error);
+                        path = string.Empty;
                     }
                 }
                 else if (path.EndsWith("doc") || path.EndsWith("rtf"))
                 {
-                    TextRange range = new TextRange(Workspace.Document.ContentStart, Workspace.Document.ContentEnd);
-                    FileStream fStream = new FileStream(path, FileMode.Open);
-                    range.Load(fStream, DataFormats.Rtf);
-                    fStream.Close();
+                    try
+                    {
+                        TextRange range = new TextRange(Workspace.Document.ContentStart, Workspace.Document.ContentEnd);
+                        using (FileStream fStream = new FileStream(path, FileMode.Open))
+                            range.Load(fStream, DataFormats.Rtf);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Failed to open the file!\r\n" + ex.Message, "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
+                        path = string.Empty;
+                    }
                 }
+                else path = string.Empty;
             }
         }
 
@@ -327,9 +337,12 @@ namespace EncryptedNotepad
                 if (!path.EndsWith("enc"))
                 {
                     TextRange range = new TextRange(Workspace.Document.ContentStart, Workspace.Document.ContentEnd);
-                    FileStream fStream = new FileStream(path, FileMode.Create);
-                    range.Save(fStream, DataFormats.Rtf);
-                    fStream.Close();
+                    try
+                    {
+                        using (FileStream fStream = new FileStream(path, FileMode.Create))
+                            range.Save(fStream, DataFormats.Rtf);
+                    }
+                    catch (Exception ex) { MessageBox.Show("Failed to save the file!\r\n" + ex.Message, "ERROR", MessageBoxButton.OK, MessageBoxImage.Error); return; }
                 }
                 else
                 {
@@ -344,9 +357,10 @@ namespace EncryptedNotepad
                         AES256CBC_Hashed aes = new AES256CBC_Hashed();
                         bytes = aes.EncryptByte(mStream.ToArray(), tbPsw.Password);
                     }
-                    catch { MessageBox.Show("Failed to encrypt the data!", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error); }
+                    catch { MessageBox.Show("Failed to encrypt the data!", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error); return; }
                     
-                    File.WriteAllBytes(path, bytes);
+                    try { File.WriteAllBytes(path, bytes); }
+                    catch (Exception ex) { MessageBox.Show("Failed to save the file!\r\n" + ex.Message, "ERROR", MessageBoxButton.OK, MessageBoxImage.Error); return; }
                     mStream.Close();
                 }
             }
@@ -380,9 +394,12 @@ namespace EncryptedNotepad
                     if (!IsEnc)
                     {
                         TextRange range = new TextRange(Workspace.Document.ContentStart, Workspace.Document.ContentEnd);
-                        FileStream fStream = new FileStream(saveAs.FileName, FileMode.Create);
-                        range.Save(fStream, DataFormats.Rtf);
-                        fStream.Close();
+                        try
+                        {
+                            using (FileStream fStream = new FileStream(saveAs.FileName, FileMode.Create))
+                                range.Save(fStream, DataFormats.Rtf);
+                        }
+                        catch (Exception ex) { MessageBox.Show("Failed to save the file!\r\n" + ex.Message, "ERROR", MessageBoxButton.OK, MessageBoxImage.Error); return; }
                     }
                     else
                     {
@@ -397,9 +414,10 @@ namespace EncryptedNotepad
                             AES256CBC_Hashed aes = new AES256CBC_Hashed();
                             bytes = aes.EncryptByte(mStream.ToArray(), tbPsw.Password);
                         }
-                        catch { MessageBox.Show("Failed to encrypt the data!", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error); }
+                        catch { MessageBox.Show("Failed to encrypt the data!", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error); return; }
 
-                        File.WriteAllBytes(saveAs.FileName, bytes);
+                        try { File.WriteAllBytes(saveAs.FileName, bytes); }
+                        catch (Exception ex) { MessageBox.Show("Failed to save the file!\r\n" + ex.Message, "ERROR", MessageBoxButton.OK, MessageBoxImage.Error); return; }
                         mStream.Close();
                     }
                     path = saveAs.FileName;
@@ -436,7 +454,6 @@ namespace EncryptedNotepad
                 if (ques == MessageBoxResult.Yes) btn_SaveDoc_Click(sender, e);
                 else if (ques == MessageBoxResult.Cancel) return; 
             }
-            tbPsw.Password = string.Empty;
 
             OpenFileDialog openAs = new OpenFileDialog();
             openAs.Filter = "Document files (*.doc, *.rtf)|*.doc;*.rtf|Encrypted document files (*.enc)|*.enc";
@@ -444,11 +461,19 @@ namespace EncryptedNotepad
             {
                 if (openAs.FileName.EndsWith("doc") || openAs.FileName.EndsWith("rtf"))
                 {
-                    TextRange range = new TextRange(Workspace.Document.ContentStart, Workspace.Document.ContentEnd);
-                    FileStream fStream = new FileStream(openAs.FileName, FileMode.Open);
-                    range.Load(fStream, DataFormats.Rtf);
-                    fStream.Close();
-                    path = openAs.FileName;
+                    try
+                    {
+                        TextRange range = new TextRange(Workspace.Document.ContentStart, Workspace.Document.ContentEnd);
+                        using (FileStream fStream = new FileStream(openAs.FileName, FileMode.Open))
+                            range.Load(fStream, DataFormats.Rtf);
+                        path = openAs.FileName;
+                        tbPsw.Password = string.Empty;
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Failed to open the file!\r\n" + ex.Message, "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                 }
                 else if (openAs.FileName.EndsWith("enc"))
                 {
@@ -456,7 +481,6 @@ namespace EncryptedNotepad
                     bool? result = _passwordBox.ShowDialog();
                     if (result == true)
                     {
-                        tbPsw.Password = _passwordBox.Answer;
                         byte[] data = null;
                         try
                         {
@@ -466,6 +490,7 @@ namespace EncryptedNotepad
                         catch
                         {
                             MessageBox.Show("Failed to open the file!\r\n\r\nPlease make sure that\r\n1. You entered the correct password.\r\n2. The file was created with Encrypted Notepad 1.2 or newer (otherwise use the converter).\r\n3. The file is a encrypted RTF-file (ending .enc)", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
+                            return;
                         }
                         try
                         {
@@ -474,6 +499,7 @@ namespace EncryptedNotepad
                             range.Load(stream, DataFormats.Rtf);
                             stream.Close();
                             path = openAs.FileName;
+                            tbPsw.Password = _passwordBox.Answer;
                         }
                         catch
                         {
@@ -556,13 +582,20 @@ namespace EncryptedNotepad
             bool warnUnenc = (bool)cbWarnUnenc.IsChecked;
             bool useDefPsw = (bool)cbUseDefPsw.IsChecked;
 
-            XmlDocument doc = new XmlDocument();
-            doc.Load(startupPath + "configuration.enf");
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.Load(startupPath + "configuration.enf");
 
-            doc.SelectSingleNode("xml/encryption/warnUnenc").InnerText = warnUnenc.ToString().ToLower();
-            doc.SelectSingleNode("xml/encryption/useDefPsw").InnerText = useDefPsw.ToString().ToLower();
+                doc.SelectSingleNode("xml/encryption/warnUnenc").InnerText = warnUnenc.ToString().ToLower();
+                doc.SelectSingleNode("xml/encryption/useDefPsw").InnerText = useDefPsw.ToString().ToLower();
 
-            doc.Save(startupPath + "configuration.enf");
+                doc.Save(startupPath + "configuration.enf");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Failed to save the configuration: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
         #endregion
         #endregion
