@@ -347,9 +347,9 @@ namespace EncryptedNotepad
         {
             if (!File.Exists(startupPath + ".tempdata.enf"))
             {
-                string t__ = startupPath + ".tempdata.enf";
-                File.Create(t__).Dispose();
-                File.SetAttributes(t__, File.GetAttributes(t__) | FileAttributes.Hidden);
+                string tempDataPath = startupPath + ".tempdata.enf";
+                File.Create(tempDataPath).Dispose();
+                File.SetAttributes(tempDataPath, File.GetAttributes(tempDataPath) | FileAttributes.Hidden);
             }
             using (FileStream fs = new FileStream(startupPath + ".tempdata.enf", FileMode.Append))
             using (TextWriter tw = new StreamWriter(fs))
@@ -609,7 +609,7 @@ namespace EncryptedNotepad
                 if (IsPathFile(target)) File.Delete(target);
                 else Directory.Delete(target, true);
             }
-            catch (Exception exy) { System.Windows.MessageBox.Show("Failed to delete the entry '" + target + "'\r\n\r\n" + exy.Message, "ERROR"); }
+            catch (Exception ex) { System.Windows.MessageBox.Show("Failed to delete the entry '" + target + "'\r\n\r\n" + ex.Message, "ERROR"); }
             RefreshCurrentDirDV();
         }
 
@@ -642,7 +642,7 @@ namespace EncryptedNotepad
             {
                 foreach (String s in openFileDialog1.FileNames)
                 {
-                    try { var t_ = new System.IO.FileInfo(s); File.Copy(t_.FullName, currDir + t_.Name); }
+                    try { var fileInfo = new System.IO.FileInfo(s); File.Copy(fileInfo.FullName, currDir + fileInfo.Name); }
                     catch { }
                 }
             }
@@ -661,9 +661,9 @@ namespace EncryptedNotepad
 
             if(Directory.Exists(target))
             {
-                DirectoryInfo d_ = new DirectoryInfo(target);
-                if (!Directory.Exists(currDir + d_.Name)) Directory.CreateDirectory(currDir + d_.Name);
-                CopyDir(target, currDir + d_.Name);
+                DirectoryInfo dirInfo = new DirectoryInfo(target);
+                if (!Directory.Exists(currDir + dirInfo.Name)) Directory.CreateDirectory(currDir + dirInfo.Name);
+                CopyDir(target, currDir + dirInfo.Name);
             }
             RefreshCurrentDirDV();
         }
@@ -674,16 +674,16 @@ namespace EncryptedNotepad
             if (listBox.SelectedIndex == -1) return;
             if (listBox.SelectedItem.ToString().StartsWith(" ")) return;
             var target = listBox.SelectedItem.ToString().Replace("*DIR*", "").Trim();
-            var target_ = currDir + target;
-            if (IsPathFile(target_)) 
+            var targetPath = currDir + target;
+            if (IsPathFile(targetPath)) 
             {
                 // Get file name
-                FileInfo f_ = new FileInfo(target_);
+                FileInfo fileInfo = new FileInfo(targetPath);
                 // Open save dialog
                 Microsoft.Win32.SaveFileDialog saveFileDialog1 = new Microsoft.Win32.SaveFileDialog();
                 saveFileDialog1.Filter = "All files|*.*";
-                saveFileDialog1.FileName = f_.Name;
-                saveFileDialog1.DefaultExt = f_.Extension;
+                saveFileDialog1.FileName = fileInfo.Name;
+                saveFileDialog1.DefaultExt = fileInfo.Extension;
                 saveFileDialog1.AddExtension = true;
                 saveFileDialog1.CheckPathExists = true;
                 saveFileDialog1.Title = "Select destination to copy file...";
@@ -691,7 +691,7 @@ namespace EncryptedNotepad
                 // Show dialog
                 if (saveFileDialog1.ShowDialog() == true)
                 {
-                    try { File.Copy(target_, saveFileDialog1.FileName); }
+                    try { File.Copy(targetPath, saveFileDialog1.FileName); }
                     catch (Exception ex) { System.Windows.MessageBox.Show("Failed to copy file '" + target + "' to new directory.\r\n\r\n" + ex.Message, "Failed to move", MessageBoxButton.OK, MessageBoxImage.Hand); }
                 }
             }
@@ -706,7 +706,7 @@ namespace EncryptedNotepad
                 try 
                 {
                     if (!Directory.Exists(destTo)) Directory.CreateDirectory(destTo);
-                    CopyDir(target_, destTo);
+                    CopyDir(targetPath, destTo);
                 }
                 catch (Exception ex) { System.Windows.MessageBox.Show("Failed to copy directory '" + target + "' to new directory.\r\n\r\n" + ex.Message, "Failed to copy", MessageBoxButton.OK, MessageBoxImage.Hand); }
             }
@@ -718,16 +718,16 @@ namespace EncryptedNotepad
             if (listBox.SelectedIndex == -1) return;
             if (listBox.SelectedItem.ToString().StartsWith(" ")) return;
             var target = listBox.SelectedItem.ToString().Replace("*DIR*", "").Trim();
-            var target_ = currDir + target;
-            if (IsPathFile(target_))
+            var targetPath = currDir + target;
+            if (IsPathFile(targetPath))
             {
                 // Get file name
-                FileInfo f_ = new FileInfo(target_);
+                FileInfo fileInfo = new FileInfo(targetPath);
                 // Open save dialog
                 Microsoft.Win32.SaveFileDialog saveFileDialog1 = new Microsoft.Win32.SaveFileDialog();
                 saveFileDialog1.Filter = "All files|*.*";
-                saveFileDialog1.FileName = f_.Name;
-                saveFileDialog1.DefaultExt = f_.Extension;
+                saveFileDialog1.FileName = fileInfo.Name;
+                saveFileDialog1.DefaultExt = fileInfo.Extension;
                 saveFileDialog1.AddExtension = true;
                 saveFileDialog1.CheckPathExists = true;
                 saveFileDialog1.Title = "Select destination to move file...";
@@ -735,7 +735,7 @@ namespace EncryptedNotepad
                 // Show dialog
                 if (saveFileDialog1.ShowDialog() == true)
                 {
-                    try { File.Move(target_, saveFileDialog1.FileName); }
+                    try { File.Move(targetPath, saveFileDialog1.FileName); }
                     catch (Exception ex) { System.Windows.MessageBox.Show("Failed to move file '" + target + "' to new directory.\r\n\r\n" + ex.Message, "Failed to move", MessageBoxButton.OK, MessageBoxImage.Hand); }
                 }
             }
@@ -750,7 +750,7 @@ namespace EncryptedNotepad
                 try 
                 {
                     if (!Directory.Exists(destTo)) Directory.CreateDirectory(destTo);
-                    MoveDir(target_, destTo);
+                    MoveDir(targetPath, destTo);
                 }
                 catch (Exception ex) { System.Windows.MessageBox.Show("Failed to move directory '" + target + "' to new directory.\r\n\r\n" + ex.Message, "Failed to move", MessageBoxButton.OK, MessageBoxImage.Hand); }
             }
