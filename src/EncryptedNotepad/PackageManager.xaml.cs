@@ -336,8 +336,7 @@ namespace EncryptedNotepad
             try
             {
                 string src = File.ReadAllText(startupPath + ".tempdata.enf");
-                List<string> cp = new List<string>(src.Split(new[] { "\r\n", Environment.NewLine, "\r", "\n" }, StringSplitOptions.None));
-                return cp.ToArray();
+                return src.Split(new[] { "\r\n", Environment.NewLine, "\r", "\n" }, StringSplitOptions.None);
             }
             catch { return null; }
         }
