@@ -18,16 +18,16 @@ namespace EncryptedNotepad
         private int operationKey = 0;
         private string startupPath = "";
 
-        public PasswordDialog(string filename, int setPsw)
+        public PasswordDialog(string filename, int operation)
         {
             this.InitializeComponent();
 
             lblFile.Content = "File: " + filename;
-            operationKey = setPsw;
+            operationKey = operation;
             startupPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase).Replace(@"file:\", "") + "\\";
 
             //set 
-            if (setPsw == 1)
+            if (operation == 1)
             {
                 lblHead.Content = "Set default password";
                 btnOpenDefault.IsEnabled = false;
